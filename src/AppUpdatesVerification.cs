@@ -23,7 +23,7 @@ namespace SyviRix {
       // Provoca queda de rede.
       internal bool Offline;
       // Versao devolvida pelo servidor simulado.
-      internal string Version = "1.5.10";
+      internal string Version = "1.5.14";
       // Escolhe o destino oficial validado.
       internal string Url = "https://syvirix.example/downloads/SyviRix.exe";
       // Aponta o hash da release preparada.
@@ -52,8 +52,8 @@ namespace SyviRix {
       // Exactly one call means the check sent a single request with no retry.
       if (release == null || newer.Calls != 1) throw new Exception("Update missing");
       checks.Add("Atualizacao: consulta oficial sem enviar chave ou token");
-      // Default replies report 1.5.10, which counts as newer. 1.5.6 must be refused, so parts
-      // compare as numbers: a text compare would rank "1.5.6" above "1.5.10". "1.5" and "invalid"
+      // Default replies report 1.5.14, which counts as newer. 1.5.6 must be refused, so parts
+      // compare as numbers: a text compare would rank "1.5.6" above "1.5.14". "1.5" and "invalid"
       // must be refused as malformed.
       foreach (string version in new[] { "1.5.13", "1.5.6", "invalid", "1.5" }) { var same = new Reply { Version = version }; if (AppUpdates.Check(same).GetAwaiter().GetResult() != null) throw new Exception("Invalid update version"); }
       checks.Add("Atualizacao: versao atual, antiga e invalida nao provocam fechamento");
@@ -81,9 +81,9 @@ namespace SyviRix {
         // Status final do app libera a substituicao automatica.
         window.PreviewFlow(new Dictionary<string, object> { { "status", "DONE" }, { "phase", "print" }, { "progress", 100 }, { "message", "Pagina de teste concluida" } });
         // The opened link is the release URL with "?v=" and the version added, for example
-        // "...SyviRix.exe?v=1.5.10". The notice text must name that version, and both callbacks
+        // "...SyviRix.exe?v=1.5.14". The notice text must name that version, and both callbacks
         // must fire exactly once.
-        if (!window.CloseForUpdate(release, (text, title) => { if (!text.Contains("1.5.10")) throw new Exception("Missing update notice"); notice++; }, url => { target = url; opened++; }) || !window.IsDisposed || notice != 1 || opened != 1 || target != "https://syvirix.example/downloads/SyviRix.exe?v=1.5.10") throw new Exception("Update did not notify, redirect and close");
+        if (!window.CloseForUpdate(release, (text, title) => { if (!text.Contains("1.5.14")) throw new Exception("Missing update notice"); notice++; }, url => { target = url; opened++; }) || !window.IsDisposed || notice != 1 || opened != 1 || target != "https://syvirix.example/downloads/SyviRix.exe?v=1.5.14") throw new Exception("Update did not notify, redirect and close");
         checks.Add("Atualizacao: aviso, download oficial e fechamento da versao antiga confirmados");
       }
       using (var window = new MainWindow(Path.Combine(root, "support-preview"), true)) {

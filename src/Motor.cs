@@ -155,7 +155,7 @@ internal sealed class Motor : IDisposable
         // reports 90.
         await InstallNode(message => status(message, 25), value => status("Preparando o motor integrado…", 25 + (int)(value * 0.35)));
         await InstallEwr(message => status(message, 60), value => status("Preparando perfis Epson…", 60 + (int)(value * 0.25)));
-        var cfg = new Dictionary<string, object>{ {"apiBase", "https://service.example"}, {"agentId", Data.Text(activation, "agent_id")}, {"agentToken", Data.Text(activation, "agent_token")}, {"installationId", Data.Text(activation, "installation_id")}, {"pollIntervalMs", 1000} };
+        var cfg = new Dictionary<string, object>{ {"apiBase", Api.Address(Api.Service)}, {"agentId", Data.Text(activation, "agent_id")}, {"agentToken", Data.Text(activation, "agent_token")}, {"installationId", Data.Text(activation, "installation_id")}, {"pollIntervalMs", 1000} };
         var plain = System.Text.Encoding.UTF8.GetBytes(Data.Json.Serialize(cfg));
         try
         {
@@ -176,13 +176,7 @@ internal sealed class Motor : IDisposable
         {
             // Any previous job and process handles are released before new ones are assigned.
             Dispose();
-            job = new ChildJob();
-            process = System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(Folder,"node.exe"), "\"" + Path.Combine(Folder,"epson-cloud-agent.mjs") + "\"") {
-                UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Folder
-            });
-            // The process is placed in the ChildJob right after start, tying its lifetime to that
-            // job.
-            job.Add(process);
+            Launch("epson-cloud-agent.mjs");
         }
         // The loop polls about once a second for up to 45 tries. It fails early if the agent
         // exits.
@@ -206,6 +200,55 @@ internal sealed class Motor : IDisposable
             await Task.Delay(1000);
         }
         throw new IOException("O servidor não confirmou a conexão. Confira sua internet.");
+    }
+    internal Task Start() { return Start(message => { }); }
+    void Launch(string script)
+    {
+        job = new ChildJob();
+        process = System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(Folder,"node.exe"), "\"" + Path.Combine(Folder,script) + "\"") {
+            UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden, WorkingDirectory = Folder
+        });
+        // The process is placed in the ChildJob right after start, tying its lifetime to that
+        // job.
+        job.Add(process);
+    }
+    /// <summary>
+    /// The agent serves a named pipe named after this motor folder. One JSON line carries the
+    /// command and argument; the agent answers with progress lines {phase, message, percent}, then
+    /// one {result} line or one {error: {code, message}} line, which becomes a TrialMotorException.
+    /// With no agent running, the trial agent is started for the request.
+    /// </summary>
+    internal async Task<object> Request(string command, string argument, Action<string,string,int> progress, System.Threading.CancellationToken cancel)
+    {
+        if (process == null || process.HasExited) { Dispose(); Launch("epson-trial.mjs"); }
+        using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "SyviRix.Motor." + Data.Hash(System.Text.Encoding.UTF8.GetBytes(Folder.ToLowerInvariant())).Substring(0, 16), System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous))
+        {
+            await pipe.ConnectAsync(30000, cancel);
+            var reader = new StreamReader(pipe, new System.Text.UTF8Encoding(false));
+            var writer = new StreamWriter(pipe, new System.Text.UTF8Encoding(false)) { AutoFlush = true };
+            await writer.WriteLineAsync(Data.Json.Serialize(new Dictionary<string, object> { { "command", command }, { "argument", argument } }));
+            while (true)
+            {
+                cancel.ThrowIfCancellationRequested();
+                var line = await reader.ReadLineAsync();
+                if (line == null) throw new IOException("O motor encerrou a conexão sem responder.");
+                var message = Data.Object(Data.Json.DeserializeObject(line));
+                if (message.ContainsKey("error")) { var error = Data.Object(message["error"]); throw new TrialMotorException(Data.Text(error, "code"), Data.Text(error, "message")); }
+                if (message.ContainsKey("result")) return message["result"];
+                if (progress != null) progress(Data.Text(message, "phase"), Data.Text(message, "message"), Convert.ToInt32(message["percent"]));
+            }
+        }
+    }
+    /// <summary>
+    /// Installs Node and EWR when missing, then confirms both against their proofs and pinned
+    /// hashes (--runtime-test).
+    /// </summary>
+    internal async Task VerifyRuntime()
+    {
+        await InstallNode(message => { });
+        await InstallEwr(message => { });
+        if (!await ValidRuntime(Path.Combine(Folder, "node.exe"), Path.Combine(Folder, "node.sha256")) || !await ValidEwrRuntime(Path.Combine(Folder, "ewr.exe"), Path.Combine(Folder, "ewr.sha256"), Path.Combine(Folder, "database.json")))
+            throw new IOException("O motor instalado não passou na verificação.");
     }
     internal bool ExecutingHardware()
     {

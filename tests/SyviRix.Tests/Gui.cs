@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SyviRix.Tests {
+    /// <summary>
+    /// Runs every test body on one STA thread with a WindowsFormsSynchronizationContext, so forms
+    /// and their async continuations share a message loop.
+    /// </summary>
+    static class Gui {
+        static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        static Gui() {
+            var thread = new Thread(() => {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (var job in queue.GetConsumingEnumerable()) job();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA); thread.Start();
+        }
+        internal static void Run(Action body) {
+            Exception failure = null; var done = new ManualResetEventSlim();
+            queue.Add(() => { try { body(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
+            done.Wait();
+            if (failure != null) throw new Exception(failure.Message, failure);
+        }
+        /// <summary>
+        /// Pumps the message loop until the condition holds, failing after the given time.
+        /// </summary>
+        internal static void Until(Func<bool> ready, int milliseconds = 8000) {
+            var watch = Stopwatch.StartNew();
+            while (!ready()) { if (watch.ElapsedMilliseconds > milliseconds) throw new TimeoutException("Condition not reached"); Application.DoEvents(); Thread.Sleep(5); }
+            Application.DoEvents();
+        }
+    }
+}
