@@ -100,8 +100,12 @@ namespace SyviRix {
             badge.Connected=false; badge.Caption="Ative seu acesso"; guestKey.Visible=true; action.Symbol="print";
             SetBusy(false,false); ArrangeLayout();
         }
+        /// <summary>
+        /// A stored activation shows the account screen, even before the account is read.
+        /// </summary>
+        void ShowActivation() { guest=false; guestKey.Visible=false; action.Symbol="reset"; SetBusy(busy,preparing); ArrangeLayout(); }
         void ShowAccount(Dictionary<string,object> value) {
-            guest=false; account=value; guestKey.Visible=false; action.Symbol="reset";
+            account=value; ShowActivation();
             var wallet=Data.Object(value.ContainsKey("wallet")?value["wallet"]:null); object unlimited;
             bool monthly=wallet.TryGetValue("unlimited",out unlimited)&&unlimited is bool&&(bool)unlimited;
             balanceCaption.Text="SALDO"; balance.Text=monthly?"∞":Data.Text(wallet,"balance"); balance.Visible=true; creditWord.Visible=!monthly;
@@ -110,7 +114,7 @@ namespace SyviRix {
             familiesCaption.Text="FAMÍLIAS LIBERADAS";
             families.Text=models.Count>0?string.Join(" / ",models.Distinct(StringComparer.OrdinalIgnoreCase)):monthly?"Todos os modelos suportados":"Nenhuma família adquirida";
             if(!locked){ badge.Connected=true; badge.Caption="Conexão segura"; }
-            SetBusy(busy,preparing); ArrangeLayout();
+            SetBusy(busy,preparing); ArrangeBalance();
         }
         /// <summary>
         /// Locked access keeps reset, recharge and history off whatever the busy state; Suporte
@@ -251,7 +255,7 @@ namespace SyviRix {
             try { var release=await AppUpdates.Check(null); if(release!=null){ OfferUpdate(release); if(IsDisposed) return; } } catch(HttpRequestException) {}
             var stored=Path.Combine(root,"activation.dat");
             if(File.Exists(stored)){
-                activation=Data.LoadSecret(stored); api=new Api(null){Token=Data.Text(activation,"token")};
+                activation=Data.LoadSecret(stored); api=new Api(null){Token=Data.Text(activation,"token")}; ShowActivation();
                 if(await LoadAccount()) await Resume();
                 return;
             }

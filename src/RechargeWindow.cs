@@ -20,9 +20,7 @@ internal sealed partial class RechargeWindow:Form {
             // The saved request object itself is posted, so a retry sends exactly the same JSON.
             var request=Data.Object(saved["request"]);
             var reply=await api.Call("/api/desktop/payments","POST",request);
-            object price; if(Data.Text(reply,"id").Length==0||!reply.TryGetValue("price",out price))throw new InvalidDataException("Resposta do servidor sem a cobrança PIX.");
-            Convert.ToDecimal(price); // a price that is not a number throws here, before anything is saved
-            var charge=new Dictionary<string,object>{{"paymentId",Data.Text(reply,"id")},{"kind",Data.Text(reply,"kind")},{"familyCode",Data.Text(reply,"familyCode")},{"credits",Data.Text(reply,"credits")},{"amountCents",price},{"qrCode",Data.Text(reply,"copyPaste")},{"qrCodeBase64",Data.Text(reply,"qrCodeBase64")},{"ticketUrl",Data.Text(reply,"ticketUrl")},{"expiresAt",Data.Text(reply,"expiresAt")}};
+            var charge=new Dictionary<string,object>{{"paymentId",Data.Text(reply,"id")},{"kind",Data.Text(reply,"kind")},{"familyCode",Data.Text(reply,"familyCode")},{"credits",Data.Text(reply,"credits")},{"amountCents",reply["price"]},{"qrCode",Data.Text(reply,"copyPaste")},{"qrCodeBase64",Data.Text(reply,"qrCodeBase64")},{"ticketUrl",Data.Text(reply,"ticketUrl")},{"expiresAt",Data.Text(reply,"expiresAt")}};
             // The charge is stored before the request is cleared, so a crash in between still
             // leaves a record that points to the charge.
             Data.SaveSecret(Path.Combine(root,"pending-pix.dat"),new Dictionary<string,object>{{"owner_user_id",userId},{"payment",charge}});
@@ -56,7 +54,7 @@ internal sealed partial class RechargeWindow:Form {
         } catch(ApiException error) when(error.Code==409) { outcome="paid"; }
         catch(Exception) { outcome="uncertain"; }
         finally { working=false;Actions(); }
-        if(outcome=="cancelled"&&payment==current){try{ClearSaved();}catch(Exception){}}
+        if(outcome=="cancelled"&&payment==current)ClearSaved();
         if(IsDisposed||payment!=current)return;
         if(outcome=="cancelled") {
             // The pending entry is last in the list, so the chosen index survives its removal.
@@ -88,13 +86,13 @@ internal sealed partial class RechargeWindow:Form {
             if(IsDisposed||payment!=current)return;
             string status=Data.Text(reply,"status").ToUpperInvariant();
             if(status=="PAID"||status=="APPROVED") {
-                timer.Stop();try{ClearSaved();}catch(Exception){}ResetPayment();
+                timer.Stop();ClearSaved();ResetPayment();
                 invoiceTitle.Text="PAGAMENTO CONFIRMADO";invoiceNote.Text="Pagamento confirmado. O benefício já está na sua conta.";notice.Text="Pagamento confirmado.";
                 try{await refreshed();}catch(Exception){if(!IsDisposed)notice.Text="Pagamento confirmado. Não foi possível atualizar a conta agora.";}
                 if(paidCallback!=null)await paidCallback(reply);
                 paid=true;
             } else if(status=="CANCELLED"||status=="EXPIRED"||status=="REFUNDED"||status=="FAILED") {
-                timer.Stop();try{ClearSaved();}catch(Exception){}ResetPayment();
+                timer.Stop();ClearSaved();ResetPayment();
                 notice.Text=(status=="EXPIRED"?"O PIX expirou sem pagamento.":status=="REFUNDED"?"O pagamento deste PIX foi estornado.":status=="FAILED"?"O pagamento deste PIX falhou.":"O PIX foi cancelado.")+" Gere um novo PIX quando quiser.";
             } else UpdateClock();
         } catch(Exception) {

@@ -215,6 +215,9 @@ namespace SyviRix
                             ? trialApi.RegisterAsync(fields[0].Text.Trim(), email, phone, fields[3].Text)
                             : trialApi.LoginAsync(fields[1].Text.Trim(), fields[3].Text));
                         result = login;
+                        // The request is over before the dialog closes: Mono reports this close
+                        // as UserClosing, which the guard below would otherwise cancel.
+                        working = false;
                         window.DialogResult = DialogResult.OK;
                     }
                     catch (Exception error)

@@ -35,5 +35,9 @@ namespace SyviRix.Tests {
             while (!ready()) { if (watch.ElapsedMilliseconds > milliseconds) throw new TimeoutException("Condition not reached"); Application.DoEvents(); Thread.Sleep(5); }
             Application.DoEvents();
         }
+        /// <summary>
+        /// Waits for a task while pumping the message loop, so its continuations can run.
+        /// </summary>
+        internal static T Wait<T>(System.Threading.Tasks.Task<T> task) { Until(() => task.IsCompleted, 15000); return task.GetAwaiter().GetResult(); }
     }
 }

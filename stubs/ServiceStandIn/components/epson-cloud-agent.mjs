@@ -1,0 +1,1 @@
+// Stand-in placeholder for epson-cloud-agent.mjs (the real agent file is outside code that only runs under Windows).
