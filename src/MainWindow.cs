@@ -337,7 +337,7 @@ namespace SyviRix {
             try {
                 using(var trialApi=new Api(null)) {
                     await motor.PrepareTrial(trialApi,(text,value)=>ShowPreparation(value,text));
-                    SetBusy(false,false); BeginOperationProgress();
+                    BeginOperationProgress(); TrialProgress("detect","Procurando a impressora…",0);
                     var read=Data.Object(await motor.Request("trial-read",string.Empty,TrialProgress,CancellationToken.None));
                     var snapshot=Data.Object(read["printer"]);
                     if(!TrialDialogs.Confirm(this,snapshot,Data.Object(read["plan"]))) return;
