@@ -13,17 +13,18 @@ namespace SyviRix.Tests {
     /// and their async continuations share a message loop.
     /// </summary>
     static class Gui {
-        static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>(); static Exception broken;
         static Gui() {
             var thread = new Thread(() => {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                // A display that cannot be opened fails every test instead of stopping the thread.
+                try { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); } catch (Exception error) { broken = error; }
                 foreach (var job in queue.GetConsumingEnumerable()) job();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA); thread.Start();
         }
         internal static void Run(Action body) {
             Exception failure = null; var done = new ManualResetEventSlim();
-            queue.Add(() => { try { body(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
+            queue.Add(() => { try { if (broken != null) throw broken; body(); } catch (Exception error) { failure = error; } finally { done.Set(); } });
             done.Wait();
             if (failure != null) throw new Exception(failure.Message, failure);
         }
