@@ -32,9 +32,9 @@ internal sealed partial class RechargeWindow:Form {
             try{PixRequests.Clear(root,userId,Data.Text(Data.Object(saved["request"]),"requestId"));}catch(Exception){}
             if(!IsDisposed){ResetPayment();notice.Text="O PIX não foi gerado: "+error.Message+" Você pode gerar um novo.";}
         } catch(Exception error) {
-            if(IsDisposed){}
             // A charge already stored is shown even if clearing the request failed afterwards.
-            else if(created!=null){payment=created;unresolvedRequest=false;Display();}
+            if(IsDisposed)return;
+            if(created!=null){payment=created;unresolvedRequest=false;Display();}
             else if(saved!=null){ShowRequest(saved);notice.Text="Não foi possível confirmar se o PIX foi gerado. Clique em Consultar PIX para conferir o mesmo pedido.";}
             else notice.Text=error.Message;
         } finally { working=false;Actions(); }

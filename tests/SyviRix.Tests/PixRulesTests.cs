@@ -32,7 +32,7 @@ public class PixRulesTests {
     internal static D Parse(string json) => Data.Object(Data.Json.DeserializeObject(json));
     internal static D Profile() => Parse("{'user':{'id':'qa-client'},'rules':{'creditPriceCents':100,'minimumRechargeCredits':15,'singleResetPriceCents':999,'monthlyPriceCents':9999},'offers':[{'name':'L3250 / L3251 / L3260','code':'FAM_L3250','price_cents':1999}]}");
     internal static string Dir() { var d = Path.Combine(Path.GetTempPath(), "syvirix-" + Guid.NewGuid().ToString("N")); Data.SecureDirectory(d); return d; }
-    internal static List<Control> All(Form w) { var r = new List<Control>(); Ui.Collect(w, r); return r; }
+    internal static List<Control> All(Form w) => Dialogs.All(w);
     internal static bool Clipped(Form w) => All(w).Any(c => c.Parent != null && c.Visible && !c.Parent.ClientRectangle.Contains(c.Bounds));
     internal static string T(D d, string key) => Data.Text(d, key);
     internal static TechButton Button(Form w, string name) => All(w).OfType<TechButton>().Single(b => b.Name == name);

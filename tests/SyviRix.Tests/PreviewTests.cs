@@ -12,7 +12,7 @@ namespace SyviRix.Tests {
     /// the Windows 10 check and the user32 window capture.
     /// </summary>
     public class PreviewTests {
-        static List<Control> All(Control root) { var list = new List<Control>(); Ui.Collect(root, list); return list; }
+        static List<Control> All(Control root) => Dialogs.All(root);
         static Dictionary<string, object> Counter(string kind, int value, int limit, int percent) => new Dictionary<string, object> { { "kind", kind }, { "status", "read" }, { "value", value }, { "limit", limit }, { "percentage", percent } };
         static string Folder() => Path.Combine(Path.GetTempPath(), "syvirix-" + System.Guid.NewGuid().ToString("N"));
 
