@@ -52,6 +52,8 @@ namespace SyviRix {
             history.Click+=(sender,args)=>{ if(account!=null&&!locked) AccountDialogs.History(this,api); };
             support.Click+=(sender,args)=>OpenLink(SupportLink);
             animation.Tick+=(sender,args)=>AdvanceVisualFrame();
+            // Disposing the motor ends the agent, so a user's close waits while this window's operation has the printer.
+            FormClosing+=(sender,args)=>{ if(busy&&args.CloseReason==CloseReason.UserClosing&&motor.ExecutingHardware()){ args.Cancel=true; message.Text="Aguarde o fim da operação na impressora antes de fechar."; } };
             FormClosed+=(sender,args)=>{ animation.Stop(); motor.Dispose(); if(api!=null) api.Dispose(); };
             ShowGuest(); ArrangeLayout();
             if(!preview) Shown+=async(sender,args)=>{ animation.Start(); await StartLive(); };
@@ -101,17 +103,17 @@ namespace SyviRix {
             SetBusy(false,false); ArrangeLayout();
         }
         /// <summary>
-        /// A stored activation shows the account screen, even before the account is read.
+        /// A stored activation shows the account screen, even before the account is read: its
+        /// captions without figures until an account arrives.
         /// </summary>
-        void ShowActivation() { guest=false; guestKey.Visible=false; action.Symbol="reset"; SetBusy(busy,preparing); ArrangeLayout(); }
+        void ShowActivation() { guest=false; guestKey.Visible=false; action.Symbol="reset"; balanceCaption.Text="SALDO"; familiesCaption.Text="FAMÍLIAS LIBERADAS"; families.Text=""; SetBusy(busy,preparing); ArrangeLayout(); }
         void ShowAccount(Dictionary<string,object> value) {
             account=value; ShowActivation();
             var wallet=Data.Object(value.ContainsKey("wallet")?value["wallet"]:null); object unlimited;
             bool monthly=wallet.TryGetValue("unlimited",out unlimited)&&unlimited is bool&&(bool)unlimited;
-            balanceCaption.Text="SALDO"; balance.Text=monthly?"∞":Data.Text(wallet,"balance"); balance.Visible=true; creditWord.Visible=!monthly;
+            balance.Text=monthly?"∞":Data.Text(wallet,"balance"); balance.Visible=true; creditWord.Visible=!monthly;
             object rows; var models=new List<string>();
             if(value.TryGetValue("families",out rows)&&rows is System.Collections.IEnumerable) foreach(var row in (System.Collections.IEnumerable)rows){ object list; var family=Data.Object(row); if(family.TryGetValue("models",out list)&&list is System.Collections.IEnumerable) models.AddRange(((System.Collections.IEnumerable)list).Cast<object>().Select(Convert.ToString)); }
-            familiesCaption.Text="FAMÍLIAS LIBERADAS";
             families.Text=models.Count>0?string.Join(" / ",models.Distinct(StringComparer.OrdinalIgnoreCase)):monthly?"Todos os modelos suportados":"Nenhuma família adquirida";
             if(!locked){ badge.Connected=true; badge.Caption="Conexão segura"; }
             SetBusy(busy,preparing); ArrangeBalance();

@@ -43,7 +43,10 @@ internal static class Program
 /// <summary>A refused request: becomes {"error":message} with the given status.</summary>
 internal sealed class Fail : Exception { public readonly int Code; public Fail(int code, string msg) : base(msg) { Code = code; } }
 
-internal sealed class Pay { public string Id, Kind, Family, CopyPaste, ExpiresAt, CreatedAt, Status = "PENDING", Key; public int Credits, Price, Seq; }
+internal sealed class Pay { public string Id, Kind, Family, CopyPaste, ExpiresAt, CreatedAt, Status = "PENDING", Key; public int Credits, Price, Seq; public bool Shop; }
+
+/// <summary>One account's current state; FamilyResets is -1 while the offered family is not held.</summary>
+internal sealed class Wallet { public int Balance, Prepaid, Manual, FamilyResets = -1; public bool Unlimited; public string MonthlyUntil = ""; }
 
 internal sealed class Host : IDisposable
 {
@@ -60,7 +63,8 @@ internal sealed class Host : IDisposable
     readonly Dictionary<string, Pay> pays = new Dictionary<string, Pay>(), paysByRequest = new Dictionary<string, Pay>();
     readonly Dictionary<string, D> flows = new Dictionary<string, D>();
     readonly List<string> flowOrder = new List<string>();
-    readonly Dictionary<string, string> reservations = new Dictionary<string, string>();
+    readonly Dictionary<string, (string Model, string Serial)> reservations = new Dictionary<string, (string, string)>();
+    readonly Wallet[] wallets = { new Wallet { Balance = 7, Prepaid = 5, Manual = 2, FamilyResets = 5 }, new Wallet() }; // activation's account, shop account
     readonly List<object> jobs = new List<object>(), trials = new List<object>();
     string version = Version, versionSha = Sha(Encoding.UTF8.GetBytes("SyviRix stand-in " + Version));
 
@@ -117,7 +121,7 @@ internal sealed class Host : IDisposable
             if (m == "GET" && (r == "account" || r == "shop/account")) return (200, Account(r != "account"));
             if (m == "GET" && r == "history") return (200, History(q));
             foreach (var pre in new[] { "shop/payments", "payments" })
-                if (r == pre || r.StartsWith(pre + "/")) return Payments(m, r.Substring(pre.Length).Trim('/'), b, rs);
+                if (r == pre || r.StartsWith(pre + "/")) return Payments(m, r.Substring(pre.Length).Trim('/'), b, rs, pre != "payments");
             if (m == "POST" && (r == "shop/login" || r == "shop/register")) return (200, ShopSignIn(r == "shop/login", b));
             if (m == "GET" && r == "components/manifest") return (200, new D { ["agent_version"] = "2.12.4", ["files"] = Manifest(Agent) });
             if (m == "GET" && r.StartsWith("components/")) return (200, Component(Agent, r.Substring(11)));
@@ -129,12 +133,13 @@ internal sealed class Host : IDisposable
                 string serial = Str(b, "serial"), rid = "trial_" + Guid.NewGuid().ToString("N");
                 if (Str(b, "model").Length == 0 || serial.Length == 0) throw new Fail(400, "Modelo e número de série são obrigatórios.");
                 if (usedSerials.Contains(serial)) return (409, new D { ["error"] = "Teste já utilizado nesta impressora.", ["code"] = "TRIAL_ALREADY_USED" });
-                reservations[rid] = serial; return (200, new D { ["request_id"] = rid });
+                reservations[rid] = (Str(b, "model"), serial); return (200, new D { ["request_id"] = rid });
             }
             if (m == "POST" && r == "trial/report")
             {
-                if (!reservations.TryGetValue(Str(b, "request_id"), out var serial)) throw new Fail(404, "Reserva de teste não encontrada.");
-                usedSerials.Add(serial); return (200, Ok());
+                if (!reservations.TryGetValue(Str(b, "request_id"), out var t)) throw new Fail(404, "Reserva de teste não encontrada.");
+                if (usedSerials.Add(t.Serial)) trials.Insert(0, new D { ["created_at"] = Iso(DateTime.UtcNow), ["model"] = t.Model, ["serial"] = t.Serial, ["status"] = "COMPLETED" });
+                return (200, Ok());
             }
         }
         throw NotFound();
@@ -147,15 +152,32 @@ internal sealed class Host : IDisposable
         lock (gate) if (tok.Length == 0 || revoked.Contains(tok)) throw new Fail(401, "Acesso não autorizado.");
     }
 
-    static D Account(bool shop) => new D
+    D Account(bool shop)
     {
-        ["user"] = new D { ["id"] = shop ? "shop-user" : "standin-user", ["name"] = "Cliente de teste", ["email"] = "cliente@example.com" },
-        ["wallet"] = new D { ["balance"] = shop ? 0 : 7, ["unlimited"] = false, ["prepaid"] = shop ? 0 : 5, ["manual"] = shop ? 0 : 2 },
-        ["families"] = shop ? new object[0] : new object[] { new D { ["name"] = Fam, ["code"] = "FAM_L3250", ["remaining_resets"] = 5, ["models"] = new[] { "L3250", "L3251", "L3260" } } },
-        ["rules"] = new D { ["creditPriceCents"] = 100, ["minimumRechargeCredits"] = 15, ["singleResetPriceCents"] = 999, ["monthlyPriceCents"] = 9999 },
-        ["offers"] = new object[] { new D { ["name"] = Fam, ["code"] = "FAM_L3250", ["price_cents"] = 1999 } },
-        ["monthly_expires_at"] = ""
-    };
+        var w = wallets[shop ? 1 : 0];
+        return new D
+        {
+            ["user"] = new D { ["id"] = shop ? "shop-user" : "standin-user", ["name"] = "Cliente de teste", ["email"] = "cliente@example.com" },
+            ["wallet"] = new D { ["balance"] = w.Balance, ["unlimited"] = w.Unlimited, ["prepaid"] = w.Prepaid, ["manual"] = w.Manual },
+            ["families"] = w.FamilyResets < 0 ? new object[0] : new object[] { new D { ["name"] = Fam, ["code"] = "FAM_L3250", ["remaining_resets"] = w.FamilyResets, ["models"] = new[] { "L3250", "L3251", "L3260" } } },
+            ["rules"] = new D { ["creditPriceCents"] = 100, ["minimumRechargeCredits"] = 15, ["singleResetPriceCents"] = 999, ["monthlyPriceCents"] = 9999 },
+            ["offers"] = new object[] { new D { ["name"] = Fam, ["code"] = "FAM_L3250", ["price_cents"] = 1999 } },
+            ["monthly_expires_at"] = w.MonthlyUntil
+        };
+    }
+
+    // A paid charge changes its own account by its kind (FAMILY_PACKAGE: only FAM_L3250 is offered).
+    void Credit(Pay p)
+    {
+        var w = wallets[p.Shop ? 1 : 0];
+        switch (p.Kind)
+        {
+            case "GENERAL_PREPAID_CREDIT": w.Balance += p.Credits; w.Prepaid += p.Credits; break;
+            case "SINGLE_RESET": w.Balance++; w.Manual++; break;
+            case "MONTHLY_UNLIMITED": w.Unlimited = true; w.MonthlyUntil = Iso(DateTime.UtcNow.AddDays(30)); break;
+            case "FAMILY_PACKAGE": w.FamilyResets = Math.Max(0, w.FamilyResets) + 5; break;
+        }
+    }
 
     D History(HttpListenerRequest q)
     {
@@ -167,7 +189,7 @@ internal sealed class Host : IDisposable
         return new D { [kind] = rows.Skip(off).Take(lim).ToList(), ["page"] = new D { ["offset"] = off, ["limit"] = lim, ["has_next"] = off + lim < rows.Count } };
     }
 
-    (int, object) Payments(string m, string id, D b, HttpListenerResponse rs)
+    (int, object) Payments(string m, string id, D b, HttpListenerResponse rs, bool shop)
     {
         if (id.Length == 0 && m == "POST")
         {
@@ -179,7 +201,7 @@ internal sealed class Host : IDisposable
                 : kind == "MONTHLY_UNLIMITED" ? 9999 : kind == "FAMILY_PACKAGE" && fam == "FAM_L3250" ? 1999 : -1;
             if (price < 0) return CheckoutFail(rs, kind == "GENERAL_PREPAID_CREDIT" ? "Recarga mínima de 15 créditos." : "Produto inválido.");
             var pid = "pay_" + Guid.NewGuid().ToString("N");
-            var pay = paysByRequest[rid] = pays[pid] = new Pay { Id = pid, Seq = pays.Count, Kind = kind, Family = fam, Credits = cr, Price = price,
+            var pay = paysByRequest[rid] = pays[pid] = new Pay { Id = pid, Seq = pays.Count, Shop = shop, Kind = kind, Family = fam, Credits = cr, Price = price,
                 CreatedAt = Iso(DateTime.UtcNow), ExpiresAt = Iso(DateTime.UtcNow.AddMinutes(5)), CopyPaste = "000201 SyviRix stand-in PIX (not payable) " + pid };
             return (201, Charge(pay));
         }
@@ -252,6 +274,7 @@ internal sealed class Host : IDisposable
             if (pm.Success)
             {
                 if (!pays.TryGetValue(pm.Groups[1].Value, out var pay)) throw new Fail(404, "Pagamento não encontrado.");
+                if (pay.Status != "PAID") Credit(pay);
                 pay.Status = "PAID"; pay.Key = Str(b, "key").Length > 0 ? Str(b, "key") : null; // the key only ever comes from the test
                 return (200, Ok());
             }

@@ -27,6 +27,19 @@ namespace SyviRix.Tests {
             var reply = client.PostAsync(Address + path, new StringContent(Data.Json.Serialize(body), Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
             reply.EnsureSuccessStatusCode(); return Data.Object(Data.Json.DeserializeObject(reply.Content.ReadAsStringAsync().GetAwaiter().GetResult()));
         }
+        /// <summary>
+        /// Answers "Recargas e planos": choose picks the product, Gerar PIX is clicked and, once the
+        /// charge is saved in root, the test's own call marks it paid with the given body.
+        /// </summary>
+        internal Func<Form, bool> Pay(string root, Action<Form> choose, object paid) {
+            bool generated = false;
+            return form => {
+                if (!form.Text.Contains("Recargas e planos")) return false;
+                if (!generated) { generated = true; choose(form); Dialogs.Button(form, "GeneratePix").PerformClick(); }
+                var saved = Path.Combine(root, "pending-pix.dat"); if (!File.Exists(saved)) return false;
+                Post("/__test/payments/" + Data.Text(Data.Object(Data.LoadSecret(saved)["payment"]), "paymentId") + "/paid", paid); return true;
+            };
+        }
         public void Dispose() { Environment.SetEnvironmentVariable("SYVIRIX_SERVICE", null); host.Dispose(); client.Dispose(); }
         internal static string Folder() { var path = Path.Combine(Path.GetTempPath(), "syvirix-live-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(path); return path; }
         /// <summary>
@@ -41,10 +54,12 @@ namespace SyviRix.Tests {
     sealed class Dialogs : IDisposable {
         readonly Timer timer = new Timer { Interval = 40 }; readonly Queue<Func<Form, bool>> steps; internal readonly List<string> Seen = new List<string>();
         internal Dialogs(Form main, params Func<Form, bool>[] answers) {
-            steps = new Queue<Func<Form, bool>>(answers);
+            steps = new Queue<Func<Form, bool>>(answers); var watch = System.Diagnostics.Stopwatch.StartNew();
             timer.Tick += (sender, args) => {
                 foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f != main && f.Visible).ToArray())
-                    if (steps.Count > 0 && steps.Peek()(form)) { Seen.Add(form.Text); steps.Dequeue(); }
+                    // A step still waiting after 30 s closes the dialog, so the test fails rather than hangs in its modal loop.
+                    if (steps.Count > 0 && watch.ElapsedMilliseconds > 30000) form.Close();
+                    else if (steps.Count > 0 && steps.Peek()(form)) { Seen.Add(form.Text); steps.Dequeue(); }
             };
             timer.Start();
         }

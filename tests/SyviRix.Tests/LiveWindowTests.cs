@@ -17,19 +17,31 @@ namespace SyviRix.Tests {
         [Fact]
         public void AccountScreenAndNavigationShowTheServiceData() => Gui.Run(() => {
             using (var service = new Service()) {
-                var window = new MainWindow(Service.Activated(), false); string opened = null; window.Browser = url => opened = url;
+                var root = Service.Activated(); var window = new MainWindow(root, false); string opened = null; window.Browser = url => opened = url;
                 window.Show();
                 Gui.Until(() => Shows(window, "L3250 / L3251 / L3260") && All(window).OfType<Label>().Any(l => l.Text == "7"));
                 var badge = All(window).OfType<ConnectionBadge>().Single(); Assert.True(badge.Connected);
-                string profileText = null, rechargeItems = null; int historyRows = 0;
+                string profileText = null, rechargeItems = null, purchase = null; int historyRows = 0, stage = 0;
+                // Histórico: Próxima, Anterior back to page 1, then "Compras e recargas" loaded by Anterior.
+                Func<Form, bool> history = form => {
+                    if (!form.Text.Contains("Histórico")) return false;
+                    var grid = All(form).OfType<DataGridView>().Single();
+                    if (stage == 0 && Shows(form, "Página 1 ") && (historyRows = grid.Rows.Count) > 0) { stage++; Dialogs.Button(form, "Próxima").PerformClick(); }
+                    else if (stage == 1 && Shows(form, "Página 2 ")) { stage++; Dialogs.Button(form, "Anterior").PerformClick(); }
+                    else if (stage == 2 && Shows(form, "Página 1 ")) { stage++; All(form).OfType<ComboBox>().Single().SelectedIndex = 1; Dialogs.Button(form, "Anterior").PerformClick(); }
+                    else if (stage == 3 && grid.Rows.Count > 0) { purchase = string.Join("|", grid.Rows[0].Cells.Cast<DataGridViewCell>().Select(c => c.Value)); form.Close(); return true; }
+                    return false;
+                };
                 using (var dialogs = new Dialogs(window,
                     Dialogs.Close("Minha conta", f => (profileText = All(f).OfType<TextBox>().Single().Text) != null),
-                    Dialogs.Close("Recargas e planos", f => (rechargeItems = string.Join("|", All(f).OfType<ComboBox>().Single().Items.Cast<object>())) != null),
-                    Dialogs.Close("Histórico", f => (historyRows = All(f).OfType<DataGridView>().Single().Rows.Count) > 0))) {
+                    service.Pay(root, f => { rechargeItems = string.Join("|", All(f).OfType<ComboBox>().Single().Items.Cast<object>()); All(f).OfType<NumericUpDown>().Single().Value = 20; }, new { }),
+                    history)) {
                     foreach (var name in new[] { "Perfil e famílias", "Recargas e planos", "Histórico" }) Dialogs.Button(window, name).PerformClick();
-                    Gui.Until(() => dialogs.Done);
+                    Gui.Until(() => dialogs.Done, 20000);
                 }
                 Assert.Contains("Saldo: 7 créditos", profileText); Assert.Contains("L3250 / L3251 / L3260", rechargeItems); Assert.Equal(20, historyRows);
+                Assert.Contains("Pré-pago universal", purchase); Assert.Contains("Pagamento confirmado", purchase);
+                Gui.Until(() => All(window).OfType<Label>().Any(l => l.Text == "27"));
                 Dialogs.Button(window, "Suporte").PerformClick();
                 Assert.True(CoverageWindow.AllowedLink("SUPPORT", opened));
                 window.Close();
@@ -44,6 +56,8 @@ namespace SyviRix.Tests {
                     window.Show();
                     var badge = All(window).OfType<ConnectionBadge>().Single();
                     Gui.Until(() => badge.Caption == "Acesso bloqueado");
+                    Assert.True(Shows(window, "SALDO") && Shows(window, "FAMÍLIAS LIBERADAS"));
+                    Assert.False(Shows(window, "TESTE GRÁTIS") || Shows(window, "SEM CHAVE ATIVA") || Shows(window, "15% do contador"));
                     Assert.All(new[] { "RESET RÁPIDO", "Recargas e planos", "Histórico" }, name => Assert.False(Dialogs.Button(window, name).Enabled));
                     Assert.True(Dialogs.Button(window, "Suporte").Enabled);
                 }

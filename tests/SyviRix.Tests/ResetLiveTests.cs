@@ -30,14 +30,17 @@ namespace SyviRix.Tests {
         public void OpenFlowIsResumedAtStartAndFollowedToDone() => Gui.Run(() => {
             using (var service = new Service()) {
                 var flow = Data.Object(service.Post("/__test/reset", new { status = "ACTIVE", phase = "read", progress = 18, message = "Lendo contadores" })["flow"]);
-                var root = Service.Activated(); var window = Open(root); var strip = Dialogs.All(window).OfType<StageStrip>().Single();
+                var root = Service.Activated(); Data.Write(Path.Combine(root, "motor-2.12.3", "pending-report.json"), new byte[] { 123, 125 });
+                var window = Open(root); var strip = Dialogs.All(window).OfType<StageStrip>().Single(); var close = Dialogs.All(window).OfType<ChromeButton>().Single(b => b.Kind == "close");
                 Gui.Until(() => strip.Phase == "read" && Dialogs.All(window).OfType<Button>().Any(b => b.Text == "Reset em andamento..." && !b.Enabled));
                 Assert.True(File.Exists(Path.Combine(root, "pending-reset.dat")));
+                // The agent's report has no outcome yet: the close button leaves the window open.
+                close.PerformClick(); Assert.False(window.IsDisposed); Assert.True(Shows(window, "Aguarde o fim da operação na impressora"));
                 service.Post("/__test/reset", new { id = flow["id"], status = "DONE", phase = "print", progress = 100, message = "Reset concluído", counters = new[] { new { kind = "main", status = "read", value = 0, limit = 6346, percentage = 0 } } });
                 Gui.Until(() => Dialogs.All(window).OfType<Button>().Any(b => b.Text == "RESET RÁPIDO" && b.Enabled), 10000);
                 Assert.True(Shows(window, "100%")); Assert.Equal("0%", Dialogs.All(window).OfType<CounterTile>().First().Reading);
                 Assert.False(File.Exists(Path.Combine(root, "pending-reset.dat")));
-                window.Close();
+                close.PerformClick(); Assert.True(window.IsDisposed);
             }
         });
 

@@ -39,12 +39,7 @@ namespace SyviRix.Tests {
                     var fields = form.Controls.OfType<TextBox>().ToArray(); fields[1].Text = "cliente@example.com"; fields[3].Text = "senha-de-teste";
                     Dialogs.Button(form, "LoginSubmit").PerformClick(); return true;
                 };
-                Func<Form, bool> pay = form => {
-                    if (!form.Text.Contains("Recargas e planos")) return false;
-                    if (items == null) { items = string.Join("|", Dialogs.All(form).OfType<ComboBox>().Single().Items.Cast<object>()); Dialogs.Button(form, "GeneratePix").PerformClick(); }
-                    var saved = Path.Combine(root, "pending-pix.dat"); if (!File.Exists(saved)) return false;
-                    service.Post("/__test/payments/" + Data.Text(Data.Object(Data.LoadSecret(saved)["payment"]), "paymentId") + "/paid", new { key }); return true;
-                };
+                var pay = service.Pay(root, form => items = string.Join("|", Dialogs.All(form).OfType<ComboBox>().Single().Items.Cast<object>()), new { key });
                 Func<Form, bool> purchased = form => { if (!form.Text.Contains("Pagamento confirmado")) return false; shown = Dialogs.All(form).OfType<TextBox>().Single(b => b.Name == "PurchasedKey").Text; Dialogs.Button(form, "ContinuePurchasedKey").PerformClick(); return true; };
                 using (var dialogs = new Dialogs(window, login, pay, purchased, Dialogs.Close("SyviRix"))) {
                     Dialogs.Button(window, "Adquirir chave").PerformClick();
