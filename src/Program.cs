@@ -53,11 +53,11 @@ namespace SyviRix {
    }
    if(args.Length==2 && args[0]=="--runtime-test"){
     // The runtime result is written only after VerifyRuntime returns without throwing; any
-    // exception falls to the catch, which recreates the folder and records the error with exit
-    // code 1.
+    // exception falls to the catch, which recreates the folder and records no check passed, one
+    // failed and the error, with exit code 1.
     try{Data.SecureDirectory(args[1]);using(var motor=new Motor(args[1]))motor.VerifyRuntime().GetAwaiter().GetResult();
      File.WriteAllText(Path.Combine(args[1],"runtime-result.json"),"{\"passed\":2,\"failed\":0,\"node\":\"22 LTS x64\",\"ewr\":\"1.6.1 x64\"}");return 0;}
-    catch(Exception error){Directory.CreateDirectory(args[1]);File.WriteAllText(Path.Combine(args[1],"runtime-result.json"),Data.Json.Serialize(new{passed=1,error=error.ToString()}));return 1;}
+    catch(Exception error){Directory.CreateDirectory(args[1]);File.WriteAllText(Path.Combine(args[1],"runtime-result.json"),Data.Json.Serialize(new{passed=0,failed=1,error=error.ToString()}));return 1;}
    }
    // Unknown or malformed arguments return 2 without any UI, which keeps them apart from the 0/1
    // test outcomes.

@@ -27,7 +27,7 @@ namespace SyviRix.Tests {
             Assert.Equal(1, inspectCode); Assert.Equal("failed", Data.Text(inspected, "status")); Assert.Contains("ChildJob", Data.Text(inspected, "error"));
             var (runtimeCode, runtime) = Start("--runtime-test");
             var verified = Read(Path.Combine(runtime, "runtime-result.json"));
-            Assert.Equal(1, runtimeCode); Assert.Equal(1, (int)verified["passed"]); Assert.Contains("InstallNode", Data.Text(verified, "error"));
+            Assert.Equal(1, runtimeCode); Assert.Equal(0, (int)verified["passed"]); Assert.Equal(1, (int)verified["failed"]); Assert.Contains("InstallNode", Data.Text(verified, "error"));
         }
         [Fact]
         public void AnyOtherArgumentsExitWithTwo() => Assert.Equal(2, Start("--unknown").code);
