@@ -105,7 +105,8 @@ namespace SyviRix {
                 // boolean true.
                 Func<Task> load = async () => { loading = true; try { data = await api.History(type.SelectedIndex == 1 ? "purchases" : type.SelectedIndex == 2 ? "trials" : "jobs", offset); next.Enabled = Data.Object(data["page"])["has_next"] is bool && (bool)Data.Object(data["page"])["has_next"]; previous.Enabled = true; render(); } finally { loading = false; } };
                 // "Previous" never takes the offset below zero; on the first page it reloads the
-                // same page. A click while a page is loading is ignored. Changing the kind re-renders the data already held without fetching.
+                // same page. A click while a page is loading is ignored. Changing the kind
+                // re-renders the data already held without fetching.
                 previous.Click += async (_, __) => { if (loading) return; if (offset > 0) offset -= 20; await load(); }; next.Click += async (_, __) => { if (loading) return; offset += 20; await load(); }; type.SelectedIndexChanged += (_, __) => { if (data != null) render(); };
                 // The first load waits until the window is shown, so the grid and the
                 // "Carregando…" note are visible while it runs.
