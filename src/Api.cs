@@ -75,20 +75,4 @@ namespace SyviRix {
         internal readonly int Code; internal readonly string State;
         internal ApiException(string message,int code,string state) : base(message) { Code=code; State=state??string.Empty; }
     }
-    /// <summary>
-    /// Reply carrying a reset flow under "flow".
-    /// </summary>
-    internal sealed class D<T> { public T flow; public D(T value) { flow=value; } }
-    /// <summary>
-    /// Error body: {"error": message}.
-    /// </summary>
-    internal sealed class M<T> { public T error; public M(T message) { error=message; } }
-    /// <summary>
-    /// Reply without "flow": {"value": value}.
-    /// </summary>
-    internal sealed class Value<T> { public T value; public Value(T item) { value=item; } }
-    /// <summary>
-    /// An empty JSON object body.
-    /// </summary>
-    internal sealed class Json { }
 }

@@ -66,7 +66,7 @@ namespace SyviRix
 
             var done = new Endpoint
             {
-                Reply = request => Task.FromResult(Json(new D<Dictionary<string, object>>(Flow("resetflow_12345678-1234-1234-1234-123456789abc", "DONE"))))
+                Reply = request => Task.FromResult(Json(new { flow = Flow("resetflow_12345678-1234-1234-1234-123456789abc", "DONE") }))
             };
             using (var api = new Api(done))
             {
@@ -89,7 +89,7 @@ namespace SyviRix
             FlowRequests.Save(root, "activation-qa-owner", "resetflow_12345678-1234-1234-1234-123456789abc");
             var pending = new Endpoint
             {
-                Reply = request => Task.FromResult(Json(new D<Dictionary<string, object>>(Flow("resetflow_12345678-1234-1234-1234-123456789abc", "UNCONFIRMED"))))
+                Reply = request => Task.FromResult(Json(new { flow = Flow("resetflow_12345678-1234-1234-1234-123456789abc", "UNCONFIRMED") }))
             };
             using (var api = new Api(pending))
             {
@@ -107,7 +107,7 @@ namespace SyviRix
             {
                 var failure = new Endpoint
                 {
-                    Reply = request => Task.FromResult(Json(new M<string>("Teste de bloqueio"), code))
+                    Reply = request => Task.FromResult(Json(new { error = "Teste de bloqueio" }, code))
                 };
                 using (var api = new Api(failure))
                 {
@@ -129,7 +129,7 @@ namespace SyviRix
             // response.
             interrupted.Reply = async request =>
             {
-                if (request.Method == HttpMethod.Get) return request.RequestUri.Query.Length > 0 ? Json(new M<string>("Não encontrado"), 404) : Json(new D<object>(null));
+                if (request.Method == HttpMethod.Get) return request.RequestUri.Query.Length > 0 ? Json(new { error = "Não encontrado" }, 404) : Json(new { flow = (object)null });
                 var payload = Data.Json.DeserializeObject(await request.Content.ReadAsStringAsync());
                 var values = Data.Object(payload);
                 posted = Data.Text(values, "id");
@@ -156,7 +156,7 @@ namespace SyviRix
             // new id. Begin must adopt and save that new id without posting.
             var resume = new Endpoint
             {
-                Reply = request => Task.FromResult(request.RequestUri.Query.Length > 0 ? Json(new M<string>("Não encontrado"), 404) : Json(new D<Dictionary<string, object>>(Flow("resetflow_abcdef12-1234-1234-1234-123456789abc", "ACTIVE"))))
+                Reply = request => Task.FromResult(request.RequestUri.Query.Length > 0 ? Json(new { error = "Não encontrado" }, 404) : Json(new { flow = Flow("resetflow_abcdef12-1234-1234-1234-123456789abc", "ACTIVE") }))
             };
             using (var api = new Api(resume))
             {
@@ -169,7 +169,7 @@ namespace SyviRix
             // id stays and no POST follows.
             var invalidResume = new Endpoint
             {
-                Reply = request => Task.FromResult(Json(new Value<bool>(true)))
+                Reply = request => Task.FromResult(Json(new { value = true }))
             };
             using (var api = new Api(invalidResume))
             {

@@ -130,7 +130,7 @@ namespace SyviRix {
     var executed=Path.Combine(uncertainRoot,"trial-pending.dat");
     // A reservation holding proof may already have been written to the printer. Purchase must then
     // be refused and the file kept.
-    Data.SaveSecret(executed,new Dictionary<string,object>{["id"]="authorized",["proof"]=new Json()});
+    Data.SaveSecret(executed,new Dictionary<string,object>{["id"]="authorized",["proof"]=new { }});
     if(main.RequirePurchaseAfterTrialError(new TrialMotorException("TRIAL_ALREADY_USED","Já utilizado"))||!File.Exists(Path.Combine(uncertainRoot,"trial-pending.dat")))throw new Exception("Purchase deleted uncertain execution");
    }
    checks.Add("Compra não apaga resultado de gravação pendente ou incerta");
@@ -174,9 +174,9 @@ namespace SyviRix {
    var shopEndpoint=new Endpoint();
    using(var api=new Api(shopEndpoint){Token="shop-"+new string('a',64),ShopMode=true}){
     api.Call("/api/desktop/account","GET",null).GetAwaiter().GetResult();
-    api.Call("/api/desktop/payments","POST",new Json()).GetAwaiter().GetResult();
+    api.Call("/api/desktop/payments","POST",new { }).GetAwaiter().GetResult();
     api.Call("/api/desktop/payments/qa","GET",null).GetAwaiter().GetResult();
-    api.Call("/api/desktop/reset","POST",new Json()).GetAwaiter().GetResult();
+    api.Call("/api/desktop/reset","POST",new { }).GetAwaiter().GetResult();
    }
    // In shop mode only account and payment routes are moved under /shop; the reset route keeps its
    // path.
