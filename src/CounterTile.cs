@@ -15,12 +15,12 @@ namespace SyviRix {
         /// "unavailable" shows not available; any other status keeps the waiting text.
         /// </summary>
         internal void Apply(Dictionary<string,object> value) {
-            var status=Data.Text(value,"status"); object index,limit,value2;
-            if (status=="read" && value.TryGetValue("value",out index) && index != null && value.TryGetValue("limit",out limit) && limit != null && value.TryGetValue("percentage",out value2) && value2 != null) {
-                var indexValue=Convert.ToDouble(index); var limitValue=Convert.ToDouble(limit); var percent=Convert.ToDouble(value2); var culture=System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
+            var status=Data.Text(value,"status"); object points,limit,percentage;
+            if (status=="read" && value.TryGetValue("value",out points) && points != null && value.TryGetValue("limit",out limit) && limit != null && value.TryGetValue("percentage",out percentage) && percentage != null) {
+                var pointsValue=Convert.ToDouble(points); var limitValue=Convert.ToDouble(limit); var percent=Convert.ToDouble(percentage); var culture=System.Globalization.CultureInfo.GetCultureInfo("pt-BR");
                 // Numbers are shown only if all are finite, value and percentage are non-negative
                 // and limit is above zero; otherwise the tile reports not available.
-                if (!double.IsNaN(indexValue) && !double.IsInfinity(indexValue) && indexValue >= 0 && !double.IsNaN(limitValue) && !double.IsInfinity(limitValue) && limitValue > 0 && !double.IsNaN(percent) && !double.IsInfinity(percent) && percent >= 0) { Reading=percent.ToString("0.##",culture)+"%"; Amount=indexValue.ToString("N0",culture)+" / "+limitValue.ToString("N0",culture)+" pontos"; }
+                if (!double.IsNaN(pointsValue) && !double.IsInfinity(pointsValue) && pointsValue >= 0 && !double.IsNaN(limitValue) && !double.IsInfinity(limitValue) && limitValue > 0 && !double.IsNaN(percent) && !double.IsInfinity(percent) && percent >= 0) { Reading=percent.ToString("0.##",culture)+"%"; Amount=pointsValue.ToString("N0",culture)+" / "+limitValue.ToString("N0",culture)+" pontos"; }
                 else { Reading="Não disponível"; Amount="—"; }
             }
             else { Reading=status=="unavailable"?"Não disponível":"Aguardando leitura"; Amount="—"; }

@@ -33,7 +33,7 @@ namespace SyviRix {
      // The read starts from Shown rather than before Application.Run, so the message loop is live
      // and the progress callback can update the label.
      window.Shown+=async delegate{
-      var watch=Stopwatch.StartNew(); Object result=null; string failure=null;
+      var watch=Stopwatch.StartNew(); object result=null; string failure=null;
       try{
        using(var motor=new Motor(args[1])){
         await motor.Start();

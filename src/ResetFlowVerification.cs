@@ -130,9 +130,7 @@ namespace SyviRix
             interrupted.Reply = async request =>
             {
                 if (request.Method == HttpMethod.Get) return request.RequestUri.Query.Length > 0 ? Json(new { error = "Não encontrado" }, 404) : Json(new { flow = (object)null });
-                var payload = Data.Json.DeserializeObject(await request.Content.ReadAsStringAsync());
-                var values = Data.Object(payload);
-                posted = Data.Text(values, "id");
+                posted = Data.Text(Data.Object(Data.Json.DeserializeObject(await request.Content.ReadAsStringAsync())), "id");
                 // Runs while the POST is in flight. The id must already be on disk at this point,
                 // so a crash or lost reply can be resumed.
                 if (posted != FlowRequests.Load(root, "activation-qa-owner")) throw new Exception("Identificação não foi salva antes de enviar");
@@ -222,15 +220,15 @@ namespace SyviRix
                 // A result file still waiting to be sent must block the account change.
                 string report = Path.Combine(accountRoot, "motor-2.12.3", "pending-report.json");
                 Data.Write(report, Encoding.UTF8.GetBytes("{\"outcome\":{\"status\":\"COMPLETED\"}}"));
-                var close = typeof(MainWindow).GetMethod("ChangeKey", BindingFlags.Instance | BindingFlags.NonPublic);
+                var changeKey = typeof(MainWindow).GetMethod("ChangeKey", BindingFlags.Instance | BindingFlags.NonPublic);
                 // The first ChangeKey happens while a report is pending. The activation must stay
                 // on disk and in memory, and the report must not be deleted.
-                close.Invoke(form, new object[0]);
+                changeKey.Invoke(form, new object[0]);
                 if (!File.Exists(report) || Data.Text(Data.LoadSecret(Path.Combine(accountRoot, "activation.dat")), "activation_id") != "activation-qa-owner" || typeof(MainWindow).GetField("activation", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form) == null) throw new Exception("Troca de conta apagou resultado aguardando envio");
                 File.Delete(report);
                 // Once the report is gone, the same call must remove activation.dat and clear the
                 // in-memory activation.
-                close.Invoke(form, new object[0]);
+                changeKey.Invoke(form, new object[0]);
                 if (File.Exists(Path.Combine(accountRoot, "activation.dat")) || typeof(MainWindow).GetField("activation", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form) != null) throw new Exception("Troca autorizada de chave não liberada após envio");
                 form.Close();
             }

@@ -211,10 +211,9 @@ namespace SyviRix
                         // logging in, the single "E-mail ou WhatsApp" entry is passed as both
                         // email and phone.
                         string phone = (mode.SelectedIndex == 1 ? fields[2] : fields[1]).Text.Trim();
-                        Dictionary<string, object> login = await (mode.SelectedIndex == 1
+                        result = await (mode.SelectedIndex == 1
                             ? trialApi.RegisterAsync(fields[0].Text.Trim(), email, phone, fields[3].Text)
                             : trialApi.LoginAsync(fields[1].Text.Trim(), fields[3].Text));
-                        result = login;
                         // The request is over before the dialog closes: Mono reports this close
                         // as UserClosing, which the guard below would otherwise cancel.
                         working = false;
