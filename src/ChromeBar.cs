@@ -1,10 +1,7 @@
 using System;
 using System.Windows.Forms;
-using System.Collections.Generic;
-using System.IO.Compression;
 using System.Drawing;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 namespace SyviRix {
     /// <summary>
     /// Borderless-window title bar that supplies dragging, double-click maximize and the three

@@ -1,14 +1,6 @@
 using System;
 using System.Windows.Forms;
-using System.IO.Compression;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.AccessControl;
-using System.Security.Principal;
 namespace SyviRix {
     /// <summary>
     /// Title-bar button drawn entirely by hand; Kind picks the glyph and the accessible name.
